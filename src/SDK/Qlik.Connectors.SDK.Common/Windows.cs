@@ -43,6 +43,8 @@ namespace Qlik.Connectors.SDK.Common.Windows.Select
             ok.Click += (sender, e) =>
             {
                 var table = (string)tables.SelectedItem;
+                if (table == null)
+                    return;
                 SelectStatement = queryBuilder.BuildSelect(table, metadataService.GetFields(table));
                 DialogResult = true;
             };
